@@ -233,7 +233,7 @@ namespace GayMarriageMod
 	{
 		private static readonly IReadOnlyDictionary<string, string> replacements = new Dictionary<string, string>
 		{
-			{     "YNBm3LkC",      "{=gmm_YNBm3LkC}I feel lucky to live in an age when a valiant warrior can a name for {?PLAYER.GENDER}herself{?}himself{\\?}." },
+			{     "YNBm3LkC",      "{=gmm_YNBm3LkC}I feel lucky to live in an age when a valiant warrior can make a name for {?PLAYER.GENDER}herself{?}himself{\\?}." },
 			{     "YRN4RBeI", "{=gmm_YRN4RBeI}Very well, {?PLAYER.GENDER}madame{?}sir{\\?}, but I would have you know... I intend to marry someone of my own rank." }
 		};
 
