@@ -20,9 +20,11 @@ public class GayMarriageTests
 	static GayMarriageTests()
 	{
 		loadOutput = Load("<GayMarriageModConfig><maxagefemale>50</maxagefemale><maxagemale>60</maxagemale><pregnancy>Me</pregnancy></GayMarriageModConfig>");
-		var config = GayMarriageSubModule.Config;
-		loadedConfig = (config.pregnancy, config.maxAgeMale, config.maxAgeFemale);
+		loadedConfig = Settings();
 	}
+
+	private static (PregnancyMode, int, int) Settings() =>
+		(GayMarriageSubModule.Config.pregnancy, GayMarriageSubModule.Config.maxAgeMale, GayMarriageSubModule.Config.maxAgeFemale);
 
 	private static string Load(string config)
 	{
@@ -64,7 +66,7 @@ public class GayMarriageTests
 		try
 		{
 			Assert.Contains("GMM: loading config file failed (", Load("<GayMarriageModConfig><maxagemale>old</maxagemale>"));
-			Assert.Equal((PregnancyMode.Neither, 40, 35), (GayMarriageSubModule.Config.pregnancy, GayMarriageSubModule.Config.maxAgeMale, GayMarriageSubModule.Config.maxAgeFemale));
+			Assert.Equal((PregnancyMode.Neither, 40, 35), Settings());
 		}
 		finally
 		{
