@@ -125,7 +125,7 @@ namespace GayMarriageMod
 			var character1Suitable = __instance.IsSuitableForMarriage(character1);
 			var character2Suitable = __instance.IsSuitableForMarriage(character2);
 			// True unless both heroes lead their own clans; two clan leaders cannot be matched.
-			var differentClans = character1.Clan.Leader != character1 || character2.Clan.Leader != character2;
+			var differentClans = character1.Clan?.Leader != character1 || character2.Clan?.Leader != character2;
 			// Each side contributes itself plus parents, grandparents and great-grandparents
 			// (depth 3, up to 15 heroes), so siblings, cousins and a hero paired with their own
 			// ancestor all fail.
@@ -198,7 +198,7 @@ namespace GayMarriageMod
 			var hero = Hero.MainHero;
 			var oneToOneConversationHero = Hero.OneToOneConversationHero;
 			// Minor faction heroes never open courtship.
-			if (oneToOneConversationHero == null || oneToOneConversationHero.MapFaction.IsMinorFaction) {
+			if (oneToOneConversationHero == null || oneToOneConversationHero.MapFaction?.IsMinorFaction == true) {
 				return false;
 			}
 

@@ -119,6 +119,10 @@ public class GayMarriageTests
 		Talk(NewHero(false), NewHero(false));
 		Assert.True(CanOpenCourtship());
 		Assert.StartsWith("{=gmm_lord_flirt}", MBTextManager.Variables["FLIRTATION_LINE"]);
+		// A wanderer belongs to no clan; the player leads one.
+		Talk(NewHero(false), new Hero());
+		Hero.MainHero.Clan.Leader = Hero.MainHero;
+		Assert.True(CanOpenCourtship());
 	}
 
 	[Fact]

@@ -88,7 +88,8 @@ namespace TaleWorlds.CampaignSystem
 
 	public static class FactionManager
 	{
-		public static bool IsAtWarAgainstFaction(Clan a, Clan b) => a.Enemies.Contains(b) || b.Enemies.Contains(a);
+		// A hero with no faction is at war with nobody.
+		public static bool IsAtWarAgainstFaction(Clan a, Clan b) => a != null && b != null && (a.Enemies.Contains(b) || b.Enemies.Contains(a));
 	}
 
 	public static class Romance
