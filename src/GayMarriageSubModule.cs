@@ -243,9 +243,9 @@ namespace GayMarriageMod
 			// swapped before lookup.
 			var id = new TextObject(text).GetID();
 			
-			if (replacements.TryGetValue(id, out var textsd))
+			if (replacements.TryGetValue(id, out var replacement))
 			{
-				text = textsd;
+				text = replacement;
 			}
 			// Returning true lets the game localize the possibly swapped text as normal.
 			return true;
