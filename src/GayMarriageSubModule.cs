@@ -209,17 +209,17 @@ namespace GayMarriageMod
 			switch (Romance.GetRomanticLevel(hero, oneToOneConversationHero)) {
 				case Romance.RomanceLevelEnum.FailedInCompatibility:
 				case Romance.RomanceLevelEnum.FailedInPracticalities: {
-					var text3 = oneToOneConversationHero.IsFemale ?
+					var flirtationLine = oneToOneConversationHero.IsFemale ?
 						"{=4iTaEZKg}My lady, would you give me another chance to prove myself?" :
 						"{=2WnhUBMM}My lord, would you give me another chance to prove myself?";
-					MBTextManager.SetTextVariable("FLIRTATION_LINE", text3);
+					MBTextManager.SetTextVariable("FLIRTATION_LINE", flirtationLine);
 					return true;
 				}
 				case Romance.RomanceLevelEnum.Untested: {
-					var text2 = oneToOneConversationHero.IsFemale ?
+					var flirtationLine = oneToOneConversationHero.IsFemale ?
 						"{=v1hC6Aem}My lady, I wish to profess myself your most ardent admirer." :
 						"{=gmm_lord_flirt}My lord, I note that you are not yet married.";
-					MBTextManager.SetTextVariable("FLIRTATION_LINE", text2);
+					MBTextManager.SetTextVariable("FLIRTATION_LINE", flirtationLine);
 					return true;
 				}
 			}
